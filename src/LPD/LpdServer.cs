@@ -276,6 +276,8 @@ namespace LPD
                                     CopyFixed(stream, fs, declaredLength);
                                     fs.Flush(true);
                                 }
+                                // Consume trailing zero-ack byte that follows a fixed-length payload
+                                if (declaredLength != LPD_READ_UNTIL_CLOSE) stream.ReadByte();
 
                                 // Write the done marker only after the data file is fully copied and flushed.
                                 CreateDoneMarker(spoolPath);
@@ -477,13 +479,15 @@ namespace LPD
                 string safeUser = Sanitize(username, 40);
 
                 // Our naming: timestamp#queue#username#DATA#originalName
-                string newFile = file.Replace("_unknown_", "_" + safeUser + "_");
+                string newFile = file.Replace("#unknown#DATA#", "#" + safeUser + "#DATA#");
                 if (!string.Equals(newFile, file, StringComparison.Ordinal))
                 {
                     string target = Path.Combine(dir, newFile);
                     if (!File.Exists(target))
                     {
+                        RemoveDoneMarker(dataPath);
                         File.Move(dataPath, target);
+                        CreateDoneMarker(target);
                         newPath = target;
                         return true;
                     }
