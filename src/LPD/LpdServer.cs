@@ -191,7 +191,7 @@ namespace LPD
                         if (sp <= 0) break;
 
                         string lenToken = header.Substring(0, sp).Trim();
-                        string name = header.Substring(sp + 3).Trim();
+                        string name = header.Substring(sp + 1).Trim();
 
                         long declaredLength;
                         if (!long.TryParse(lenToken, out declaredLength) || declaredLength < 0)

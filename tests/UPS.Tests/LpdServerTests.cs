@@ -68,8 +68,8 @@ namespace UPS.Tests
             byte[] response = Exchange(_port, "\u0002office\n" + ReceiveFile('\u0003', "dfA001localhost", Data) + ReceiveFile('\u0002', "cfA001localhost", Control));
 
             Assert.Equal(new byte[5], response);
-            Assert.Equal(new[] { "#office#bob#CTRL#A001localhost", "#office#bob#DATA#A001localhost", "#office#bob#DATA#A001localhost.done" }, Spooled(_spoolDir));
-            Assert.Equal(Data, File.ReadAllText(Directory.GetFiles(_spoolDir, "*#DATA#A001localhost").Single()));
+            Assert.Equal(new[] { "#office#bob#CTRL#cfA001localhost", "#office#bob#DATA#dfA001localhost", "#office#bob#DATA#dfA001localhost.done" }, Spooled(_spoolDir));
+            Assert.Equal(Data, File.ReadAllText(Directory.GetFiles(_spoolDir, "*#DATA#dfA001localhost").Single()));
         }
 
         [Fact]
@@ -79,8 +79,8 @@ namespace UPS.Tests
             byte[] response = Exchange(_port, "\u0002lp\n\u0003125899906843000 dfA001localhost\n" + payload);
 
             Assert.Equal(new byte[3], response);
-            Assert.Equal(new[] { "#lp#unknown#DATA#A001localhost", "#lp#unknown#DATA#A001localhost.done" }, Spooled(_spoolDir));
-            Assert.Equal(payload, File.ReadAllText(Directory.GetFiles(_spoolDir, "*#DATA#A001localhost").Single()));
+            Assert.Equal(new[] { "#lp#unknown#DATA#dfA001localhost", "#lp#unknown#DATA#dfA001localhost.done" }, Spooled(_spoolDir));
+            Assert.Equal(payload, File.ReadAllText(Directory.GetFiles(_spoolDir, "*#DATA#dfA001localhost").Single()));
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace UPS.Tests
             byte[] response = Exchange(_port, "\u0002\n" + ReceiveFile('\u0002', "cfA001localhost", "Hlocalhost\n"));
 
             Assert.Equal(new byte[3], response);
-            Assert.Equal(new[] { "#lp#unknown#CTRL#A001localhost" }, Spooled(_spoolDir));
+            Assert.Equal(new[] { "#lp#unknown#CTRL#cfA001localhost" }, Spooled(_spoolDir));
         }
 
         [Theory]

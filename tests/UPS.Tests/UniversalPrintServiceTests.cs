@@ -62,8 +62,8 @@ namespace UPS.Tests
             Assert.Contains("[LPD] Spooler directory cleared: " + _spoolDir, output);
             Assert.Contains("[LPD] Listening on port 515", output);
             Assert.Equal(new byte[5], response);
-            Assert.Equal(new[] { "#office#alice#CTRL#A001localhost", "#office#alice#DATA#A001localhost", "#office#alice#DATA#A001localhost.done" }, LpdServerTests.Spooled(_spoolDir));
-            Assert.Equal("report\n", File.ReadAllText(Directory.GetFiles(_spoolDir, "*#DATA#A001localhost").Single()));
+            Assert.Equal(new[] { "#office#alice#CTRL#cfA001localhost", "#office#alice#DATA#dfA001localhost", "#office#alice#DATA#dfA001localhost.done" }, LpdServerTests.Spooled(_spoolDir));
+            Assert.Equal("report\n", File.ReadAllText(Directory.GetFiles(_spoolDir, "*#DATA#dfA001localhost").Single()));
 
             var listener = new TcpListener(IPAddress.Loopback, 515);
             listener.Start();
