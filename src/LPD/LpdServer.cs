@@ -43,7 +43,6 @@ namespace LPD
             _upsInstance = upsInstance;
 
             Directory.CreateDirectory(_spoolDir);
-            Directory.CreateDirectory(_spoolDir);
             
             // Clear the spooler directory on startup
             try
