@@ -206,7 +206,6 @@ namespace LPD
                         {
                             jobTs = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss_fff");
                         }
-                        string ts = jobTs;
                         string sanitizedQueue = Sanitize(queue, 40);
                         string sanitizedName = Sanitize(name, 80);
 
@@ -228,7 +227,7 @@ namespace LPD
                                 // Parse control file for username (P command)
                                 username = ExtractUsernameFromControl(Encoding.ASCII.GetString(controlContent));
                                 string user = string.IsNullOrEmpty(username) ? "unknown" : username;
-                                string spoolFileName = ts + "#" + sanitizedQueue + "#" + Sanitize(user, 40) + "#CTRL#" + sanitizedName;
+                                string spoolFileName = jobTs + "#" + sanitizedQueue + "#" + Sanitize(user, 40) + "#CTRL#" + sanitizedName;
                                 string spoolPath = Path.Combine(_spoolDir, spoolFileName);
                                 EnsureParent(spoolPath);
 
@@ -257,7 +256,7 @@ namespace LPD
                         {
                             // Data file, saved with the #DATA# marker in its name
                             string user = string.IsNullOrEmpty(username) ? "unknown" : username;
-                            string spoolFileName = ts + "#" + sanitizedQueue + "#" + Sanitize(user, 40) + "#DATA#" + sanitizedName;
+                            string spoolFileName = jobTs + "#" + sanitizedQueue + "#" + Sanitize(user, 40) + "#DATA#" + sanitizedName;
                             string spoolPath = Path.Combine(_spoolDir, spoolFileName);
                             EnsureParent(spoolPath);
 
@@ -309,7 +308,7 @@ namespace LPD
                     // Optionally retrofit username into filename when known.
                     if (dataPath != null && !string.IsNullOrEmpty(username))
                     {
-                        TryRetrofitUsername(dataPath, username, out var newPath);
+                        TryRetrofitUsername(dataPath, username, out _);
                     }
                 }
                 catch
