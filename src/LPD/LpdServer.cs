@@ -75,7 +75,6 @@ namespace LPD
             if (_running) return true;
             bindAddress = bindAddress ?? IPAddress.Loopback;
 
-            // Keep original behavior: start listening immediately.
             try
             {
                 _listener = new TcpListener(new IPEndPoint(bindAddress, _port));
